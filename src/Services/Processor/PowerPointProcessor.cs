@@ -82,9 +82,9 @@ namespace PowerPointComAddIn.Services.Processor
                         var pptToVideoError = new PptToVideoError { error_code = "CREATE_PPT_VIDEO_SLIDES_LIMIT_EXCEED", error_message = $"Number of slides {numSlides} exceeds the limit {pptProcessorModel.maxNoOfSlides}" };
                         pptProcessorModel.PptToVideoResponseModel.success = false;
                         pptProcessorModel.PptToVideoResponseModel.data = JsonNode.Parse(JsonSerializer.Serialize(pptToVideoError))!;
-                        // The finally block still releases the presentation, and the method still
-                        // fills in metrics and orientation before returning.
-                        return;
+                        // Leaving the loop, the finally block still releases the presentation, and
+                        // the method still fills in metrics and orientation before returning.
+                        break;
                     }
 
                     var timeOut = pptProcessorModel.processingTimeOut;
