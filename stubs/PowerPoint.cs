@@ -19,7 +19,8 @@ namespace Microsoft.Office.Interop.PowerPoint
     public enum PpMediaTaskStatus
     {
         ppMediaTaskStatusInProgress = 1,
-        ppMediaTaskStatusDone = 3
+        ppMediaTaskStatusDone = 3,
+        ppMediaTaskStatusFailed = 4
     }
 
     public class Application
@@ -48,14 +49,15 @@ namespace Microsoft.Office.Interop.PowerPoint
         public PpMediaTaskStatus CreateVideoStatus { get; private set; }
 
         /// <summary>
-        /// Keeps every video export in progress, as an export that does not finish; only tests set it.
+        /// The status that every video export settles at: in progress for one that never finishes, or
+        /// failed; only tests change it.
         /// </summary>
-        public bool VideoNeverFinishes { get; set; }
+        public PpMediaTaskStatus VideoOutcome { get; set; } = PpMediaTaskStatus.ppMediaTaskStatusDone;
 
         public void CreateVideo(string FileName, bool UseTimingsAndNarrations, int DefaultSlideDuration, int VertResolution, int FramesPerSecond, int Quality)
         {
             File.WriteAllBytes(FileName, Array.Empty<byte>());
-            CreateVideoStatus = VideoNeverFinishes ? PpMediaTaskStatus.ppMediaTaskStatusInProgress : PpMediaTaskStatus.ppMediaTaskStatusDone;
+            CreateVideoStatus = VideoOutcome;
         }
     }
 

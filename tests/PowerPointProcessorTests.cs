@@ -79,18 +79,23 @@ namespace PowerPointComAddIn.Tests
             Assert.Empty(Directory.GetFiles(outputFolder));
         }
 
-        [Fact]
-        public async Task VideoOutlastingTheTimeOutIsAnErrorAndRestoresHiddenFlags()
+        /// <summary>
+        /// A failed export is reported as such at once, not as a time-out when the time runs out.
+        /// </summary>
+        [Theory]
+        [InlineData(PowerPoint.PpMediaTaskStatus.ppMediaTaskStatusInProgress, "Timeout while processing ppt.")]
+        [InlineData(PowerPoint.PpMediaTaskStatus.ppMediaTaskStatusFailed, "Video export failed for slide 3.")]
+        public async Task VideoNotDoneIsAnErrorAndRestoresHiddenFlags(PowerPoint.PpMediaTaskStatus videoOutcome, string error)
         {
             var deck = Deck(NewSlide(2), NewSlide(2), NewSlide(2));
             deck.Slides[2].SlideShowTransition.Hidden = Office.MsoTriState.msoTrue;
             deck.Slides[3].TimeLine.MainSequence.Count = 1;
-            deck.VideoNeverFinishes = true;
+            deck.VideoOutcome = videoOutcome;
 
-            var response = await Run(deck, processingTimeOut: 300);
+            var response = await Run(deck, processingTimeOut: 1000);
 
             Assert.False(response.success);
-            Assert.Equal("Timeout while processing ppt.", (string?)response.data["error"]);
+            Assert.Equal(error, (string?)response.data["error"]);
             Assert.Equal("PPT_COM_PROCESSOR_ERROR", (string?)response.data["error_code"]);
             Assert.Equal(new[] { Office.MsoTriState.msoFalse, Office.MsoTriState.msoTrue, Office.MsoTriState.msoFalse }, HiddenFlags(deck));
         }
@@ -121,6 +126,21 @@ namespace PowerPointComAddIn.Tests
             Assert.Equal(new[] { "1", "2", "3" }, Items(response).Select(item => item.index));
             Assert.Equal(3, response.metrics.noOfImages);
             Assert.Equal(slidesReported, progress);
+        }
+
+        [Fact]
+        public async Task PowerPointBusyThroughEveryAttemptIsAnError()
+        {
+            // Each attempt on the deck meets one busy call and three retries of it.
+            var deck = Deck(NewSlide(2));
+            deck.Slides[1].BusyCalls = 12;
+
+            var response = await Run(deck);
+
+            Assert.False(response.success);
+            Assert.Equal("PPT_COM_PROCESSOR_ERROR", (string?)response.data["error_code"]);
+            Assert.Contains("80010001", (string?)response.data["error"]);
+            Assert.Equal(1, response.metrics.noOfSlides);
         }
 
         [Fact]

@@ -142,10 +142,13 @@ namespace PowerPointComAddIn.Services.Processor
                                             {
                                                 throw new Exception("Timeout while processing ppt.");
                                             }
+                                            if (presentation.CreateVideoStatus == PowerPoint.PpMediaTaskStatus.ppMediaTaskStatusFailed)
+                                            {
+                                                throw new Exception($"Video export failed for slide {slideIndex}.");
+                                            }
                                             await Task.Delay(100);
                                         }
                                         item.video = outputVideoPath;
-                                        pptProcessorMetrics.noOfVideos++; // Assuming one video per slide
                                     }
                                     finally
                                     {
@@ -171,6 +174,9 @@ namespace PowerPointComAddIn.Services.Processor
 
                                 item.image = outputImagePath;
                                 pptProcessorMetrics.noOfImages++;
+                                // Counted with the image, as a busy export above retries the slide
+                                // and would count its video again.
+                                if (item.video != null) pptProcessorMetrics.noOfVideos++; // Assuming one video per slide
                                 ExtractSpeakerNotes(slide, item);
                                 data.Add(item);
                             }
@@ -188,7 +194,8 @@ namespace PowerPointComAddIn.Services.Processor
                             else
                             {
                                 // Once a slide's busy retries run out, this reaches the outer busy
-                                // catch and restarts the whole presentation.
+                                // catch and restarts the whole presentation, or on the last attempt
+                                // the error catch.
                                 throw; // rethrow to the outer try/catch
                             }
                         }
@@ -199,10 +206,10 @@ namespace PowerPointComAddIn.Services.Processor
                     pptProcessorModel.PptToVideoResponseModel.success = true;
                     pptProcessorModel.PptToVideoResponseModel.data = JsonNode.Parse(JsonSerializer.Serialize(data))!;
                 }
-                catch (Exception ex) when (ex.Message.Contains("80010001"))
+                catch (Exception ex) when (ex.Message.Contains("80010001") && pptProcessRetry <= pptRetryMax)
                 {
                     // Retrying from here re-reads the application and presentation and starts
-                    // again from slide 1.
+                    // again from slide 1. A busy error on the last attempt is reported below.
                     retryPpt = true;
                 }
                 catch (Exception ex)
@@ -304,7 +311,7 @@ namespace PowerPointComAddIn.Services.Processor
                     {
                         foreach (PowerPoint.Shape s in slide.NotesPage.Shapes)
                         {
-                            if (s.TextFrame != null && s.TextFrame.HasText == Office.MsoTriState.msoTrue)
+                            if (s.HasTextFrame == Office.MsoTriState.msoTrue && s.TextFrame.HasText == Office.MsoTriState.msoTrue)
                             {
                                 try
                                 {
