@@ -167,7 +167,7 @@ namespace PowerPointComAddIn.Services.Processor
                                 }
                                 // Portrait decks are exported at 1080x1920 and all others at
                                 // 1920x1080.
-                                if (orientation == Microsoft.Office.Core.MsoOrientation.msoOrientationVertical)
+                                if (orientation == Office.MsoOrientation.msoOrientationVertical)
                                     slide.Export(outputImagePath, "PNG", 1080, 1920); // Export as PNG with specified width and height
                                 else
                                     slide.Export(outputImagePath, "PNG", 1920, 1080); // Export as PNG with specified width and height
